@@ -300,3 +300,199 @@ public class PlanetTransport
 
 public class DefenseSystem { public DataPool<TurretComponent> turrets = new DataPool<TurretComponent>(); }
 public class CombatGroundSystem { public ObjectPool<CombatModuleComponent> combatModules = new ObjectPool<CombatModuleComponent>(); }
+
+// Statistics: per-factory production totals and the dashboard's chart plans.
+public class GameStatData
+{
+    public ProductionStatistics production = new ProductionStatistics();
+    public ChartData charts = new ChartData();
+}
+
+public class ProductStat
+{
+    public int itemId;
+    // Slots 1-5 hold production and 8-12 consumption over 1 minute, 10 minutes, 1, 10 and 100 hours.
+    public long[] total = new long[14];
+}
+
+public class FactoryProductionStat
+{
+    public int[] productIndices = new int[12000];
+    public ProductStat[] productPool = new ProductStat[1];
+    public int productCursor = 1;
+
+    public ProductStat Product(int itemId)
+    {
+        if (productIndices[itemId] > 0) return productPool[productIndices[itemId]];
+        if (productCursor >= productPool.Length) Array.Resize(ref productPool, productPool.Length * 2);
+        productIndices[itemId] = productCursor;
+        return productPool[productCursor++] = new ProductStat { itemId = itemId };
+    }
+}
+
+public class ProductionStatistics
+{
+    public FactoryProductionStat[] factoryStatPool = new FactoryProductionStat[0];
+    public ProductionExtraInfoCalculator extraInfoCalculator = new ProductionExtraInfoCalculator();
+}
+
+// The game's own recount for charts: a plan asks for it, and it runs on the next game tick.
+public class ProductionExtraInfoCalculator
+{
+    public Action<double> onEndCalculate;
+    private readonly List<StatPlan> queued = new List<StatPlan>();
+
+    public void Request(StatPlan plan) { if (!queued.Contains(plan)) queued.Add(plan); }
+
+    public void GameTick(GameData data)
+    {
+        if (queued.Count == 0) return;
+        double sum = 0;
+        foreach (StatPlan plan in queued) sum += plan.Recount(data);
+        queued.Clear();
+        onEndCalculate?.Invoke(sum);
+    }
+}
+
+public enum EStatPlanType { None = 0, AstroItemProduction = 1, AstroStorage = 2 }
+
+public class StatPlan
+{
+    public int id;
+    public EStatPlanType type;
+    public void CalculateExtraInfo() => GameMain.data.statistics.production.extraInfoCalculator.Request(this);
+    internal virtual double Recount(GameData data) => 0;
+
+    // The factories a chart's area filter covers: -1 all, 0 the local planet, a multiple of 100 a star.
+    internal static IEnumerable<PlanetFactory> Factories(GameData data, int astroFilter)
+    {
+        for (int i = 0; i < data.factoryCount; i++)
+        {
+            PlanetFactory f = data.factories[i];
+            if (f != null && (astroFilter == -1 || (astroFilter == 0 ? f.planet == data.localPlanet
+                : astroFilter % 100 == 0 ? f.planet.star?.id == astroFilter / 100 : f.planet.id == astroFilter)))
+                yield return f;
+        }
+    }
+}
+
+public class AstroItemProductionStatPlan : StatPlan
+{
+    public int itemId, astroFilter, timeLevel;
+    private float refSpeed;
+    public AstroItemProductionStatPlan() { type = EStatPlanType.AstroItemProduction; }
+
+    public void GetItemsCyclicRefSpeed(out float real, out float theory) { real = theory = refSpeed; }
+
+    // Powered assemblers' full-speed output of the item, per minute.
+    internal override double Recount(GameData data)
+    {
+        double speed = 0;
+        foreach (PlanetFactory f in Factories(data, astroFilter))
+        {
+            FactorySystem fs = f.factorySystem;
+            for (int i = 1; i < fs.assemblerCursor; i++)
+            {
+                AssemblerComponent a = fs.assemblerPool[i];
+                if (a.id != i || a.recipeExecuteData == null || f.powerSystem.consumerPool[a.pcId].networkId <= 0) continue;
+                int k = Array.IndexOf(a.recipeExecuteData.products, itemId);
+                if (k >= 0) speed += 3600.0 * a.speed / a.recipeExecuteData.timeSpend * a.recipeExecuteData.productCounts[k];
+            }
+        }
+        refSpeed = (float)speed;
+        return speed;
+    }
+}
+
+public class AstroStorageStatPlan : StatPlan
+{
+    public int itemId, astroFilter;
+    public long[] detailedStorageCounts;
+    public AstroStorageStatPlan() { type = EStatPlanType.AstroStorage; }
+
+    public long[] GetDetailedStorageCount() => detailedStorageCounts;
+
+    // The item held in storage boxes and in stations, one entry each.
+    internal override double Recount(GameData data)
+    {
+        long storages = 0, stations = 0;
+        foreach (PlanetFactory f in Factories(data, astroFilter))
+        {
+            for (int i = 1; i < f.factoryStorage.storageCursor; i++)
+                storages += f.factoryStorage.storagePool[i]?.GetItemCount(itemId) ?? 0;
+            for (int i = 1; i < f.transport.stationCursor; i++)
+                foreach (StationStore s in f.transport.stationPool[i]?.storage ?? new StationStore[0])
+                    if (s.itemId == itemId) stations += s.count;
+        }
+        detailedStorageCounts = new[] { storages, stations };
+        return storages + stations;
+    }
+}
+
+public class StatPlanPool
+{
+    public StatPlan[] buffer = new StatPlan[1];
+    public int cursor = 1;
+    public StatPlan this[int index] => buffer[index];
+
+    public T Add<T>(T plan) where T : StatPlan
+    {
+        if (cursor >= buffer.Length) Array.Resize(ref buffer, buffer.Length * 2);
+        plan.id = cursor;
+        buffer[cursor++] = plan;
+        return plan;
+    }
+}
+
+public class ChartData { public StatPlanPool statPlans = new StatPlanPool(); }
+
+// Item and sound tables.
+public class PrefabDesc { public int[] incItemId = new int[0]; }
+
+public class ItemProto
+{
+    public int ID, Ability;
+    public string name;
+    public PrefabDesc prefabDesc = new PrefabDesc();
+}
+
+public class AudioProto
+{
+    public string name;
+    public float Volume = 1f;
+    public AudioClip audioClip;
+    public void Preload() { audioClip = new AudioClip { name = name, length = 1f }; }
+}
+
+public class ProtoSet<T> where T : class
+{
+    public readonly List<T> dataArray = new List<T>();
+    private readonly Func<T, int> idOf;
+    public ProtoSet(Func<T, int> idOf) { this.idOf = idOf; }
+    public T Select(int id) => dataArray.Find(p => idOf(p) == id);
+}
+
+public class AudioProtoSet
+{
+    public readonly List<AudioProto> dataArray = new List<AudioProto>();
+    public AudioProto this[string name] => dataArray.Find(a => a.name == name);
+}
+
+public static class LDB
+{
+    public static ProtoSet<ItemProto> items = new ProtoSet<ItemProto>(i => i.ID);
+    public static AudioProtoSet audios = new AudioProtoSet();
+}
+
+public static class VFAudio
+{
+    public static float audioVolume = 1f;
+    public static float soundVolume = 1f;
+    public static bool backgroundMute;
+}
+
+public static class Localization
+{
+    // 1033 English, 2052 Chinese.
+    public static int CurrentLanguageLCID = 1033;
+}
