@@ -496,3 +496,105 @@ public static class Localization
     // 1033 English, 2052 Chinese.
     public static int CurrentLanguageLCID = 1033;
 }
+
+// Input and UI: the members the plug-in reads, and the few game UI methods its patches target.
+// Methods that a patch targets are kept out of line, or Mono inlines them past the patch.
+public static class VFInput
+{
+    public static bool inputing;   // a game text field has the keyboard: shortcuts stand back
+    public static bool onGUI;      // the mouse is over UI: clicks and camera moves stand back
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void Update(bool gameTyping, bool mouseOverGameUI)
+    {
+        inputing = gameTyping;
+        onGUI = mouseOverGameUI;
+    }
+}
+
+public class UIRoot : Component
+{
+    public static UIRoot instance;
+    public UIGame uiGame;
+}
+
+public class UIGame : Component
+{
+    public bool active = true;
+    public bool gameMenuOpen;
+    public float topBarY;          // pixels from the top of the screen to the top bar
+    public UIChartMenu chartMenu = new UIChartMenu();
+    public UIOptionWindow optionWindow = new UIOptionWindow();
+
+    // Escape opens or closes the game menu.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnEscape() { gameMenuOpen = !gameMenuOpen; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LayoutTopBar() { topBarY = 0f; }
+}
+
+// The menu that a dashboard chart's menu button opens: entry texts and what each does.
+public class UIChartMenu
+{
+    public StatPlan plan;
+    public readonly List<string> entries = new List<string>();
+    public readonly List<Action> actions = new List<Action>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Open(StatPlan plan)
+    {
+        this.plan = plan;
+        entries.Clear();
+        actions.Clear();
+        Add("Remove chart", () => GameMain.data.statistics.charts.statPlans.buffer[plan.id] = null);
+    }
+
+    public void Add(string text, Action action) { entries.Add(text); actions.Add(action); }
+
+    public bool Choose(string text)
+    {
+        int i = entries.IndexOf(text);
+        if (i < 0) return false;
+        Action a = actions[i];
+        entries.Clear();
+        actions.Clear();
+        a();
+        return true;
+    }
+}
+
+// A slider or checkbox on a tab of the game's Settings window.
+public class UIOptionControl
+{
+    public string label;
+    public bool isToggle;
+    public float value, min, max;
+    public Action<float> onChange;
+
+    public void Set(float v)
+    {
+        value = isToggle ? (v != 0 ? 1 : 0) : Mathf.Clamp(v, min, max);
+        onChange?.Invoke(value);
+    }
+}
+
+public class UIOptionWindow
+{
+    public readonly List<UIOptionControl> audioControls = new List<UIOptionControl>();
+
+    public UIOptionControl Add(string label, bool isToggle, float value, float min, float max, Action<float> onChange)
+    {
+        var c = new UIOptionControl { label = label, isToggle = isToggle, value = value, min = min, max = max, onChange = onChange };
+        audioControls.Add(c);
+        return c;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OpenAudioTab()
+    {
+        audioControls.Clear();
+        Add("Master volume", false, VFAudio.audioVolume * 100, 0, 100, v => VFAudio.audioVolume = v / 100);
+        Add("Sound effects", false, VFAudio.soundVolume * 100, 0, 100, v => VFAudio.soundVolume = v / 100);
+    }
+}
