@@ -360,6 +360,7 @@ public class StatPlan
 {
     public int id;
     public EStatPlanType type;
+    public string displayName;
     public void CalculateExtraInfo() => GameMain.data.statistics.production.extraInfoCalculator.Request(this);
     internal virtual double Recount(GameData data) => 0;
 
