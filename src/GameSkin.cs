@@ -31,6 +31,13 @@ namespace DashboardAlarms
         public static Texture2D CheckOff { get; private set; }
         // Bordered banner texture: white fill with a light red edge.
         public static Texture2D BannerFill { get; private set; }
+        // Banner text: wrapping alarm lines, a bold title, and dimmer italic lines for snoozed alarms.
+        public static GUIStyle BannerLine { get; private set; }
+        public static GUIStyle BannerTitle { get; private set; }
+        public static GUIStyle BannerSnoozed { get; private set; }
+        // The banner's panel: the window fill, its edge lit in the accent colour or dim.
+        private static GUIStyle bannerLit;
+        private static GUIStyle bannerDim;
 
         private static GUISkin skin;
         // Every texture this skin creates.
@@ -103,6 +110,11 @@ namespace DashboardAlarms
                 margin = new RectOffset(4, 4, 6, 2),
             };
             Header.normal.textColor = Accent;
+            BannerLine = new GUIStyle(skin.label) { wordWrap = true };
+            BannerTitle = new GUIStyle(BannerLine) { fontStyle = FontStyle.Bold, fontSize = 15 };
+            BannerTitle.normal.textColor = Accent;
+            BannerSnoozed = new GUIStyle(BannerLine) { fontStyle = FontStyle.Italic };
+            BannerSnoozed.normal.textColor = TextDim;
 
             // Buttons: dark navy fill, cyan border, light text; pressed glows cyan.
             GUIStyle button = skin.button;
@@ -162,6 +174,10 @@ namespace DashboardAlarms
             // click.
             SetAll(skin.box, BannerFill, Text);
             skin.box.border = new RectOffset(2, 2, 2, 2);
+            bannerLit = new GUIStyle(skin.box);
+            SetAll(bannerLit, Boxed(Panel, Accent), Text);
+            bannerDim = new GUIStyle(skin.box);
+            SetAll(bannerDim, Boxed(Panel, Edge), Text);
 
             // Checkbox images: an accent frame, filled in the middle when on.
             CheckOff = Make(16, 16, (x, top, w, h) => Edge1(x, top, w, h) ? Accent : FieldFill);
@@ -191,6 +207,13 @@ namespace DashboardAlarms
             skin.verticalScrollbarDownButton.fixedHeight = 0f;
             // The scroll view paints over the window - keep it see-through.
             skin.scrollView.normal.background = null;
+        }
+
+        // Called from OnGUI, where the skin can be built.
+        public static void DrawBannerPanel(Rect rect, bool lit)
+        {
+            if (Skin == null) return;
+            GUI.Box(rect, new GUIContent(""), lit ? bannerLit : bannerDim);
         }
 
         /// <summary>
