@@ -1,0 +1,117 @@
+using System.Collections.Generic;
+using System.IO;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DashboardAlarms.Tests
+{
+    // One test a job, through the plug-in as the host joins it.
+    public class JobTests
+    {
+        private static AlarmDefinition AddStockAlarm(double threshold)
+        {
+            World.UI.chartMenu.Open(World.StockChart);
+            Assert.True(World.UI.chartMenu.Choose("Add alarm..."));
+            World.Frame();
+            Assert.True(World.Shows("Create"));
+            AlarmDefinition a = AlarmManager.Find(World.StockChart.id);
+            a.threshold = threshold;
+            a.holdSeconds = 2;
+            Assert.True(World.Click("Create"));
+            return a;
+        }
+
+        [Fact]
+        public void Load_BindsSettingsAndAppliesPatches()
+        {
+            var log = new List<string>();
+            ManualLogSource.Logged += log.Add;
+            World.Build();
+            World.Load();
+            ManualLogSource.Logged -= log.Add;
+            Assert.Contains(log, l => l.Contains("Dashboard Alarms 1.4.1 loaded"));
+            Assert.Equal(2f, AlarmManager.SampleSeconds);
+            World.UI.chartMenu.Open(World.RateChart);
+            Assert.Contains("Add alarm...", World.UI.chartMenu.entries);
+        }
+
+        [Fact]
+        public void AddAlarm_FromChartMenu_CreateKeepsCancelDrops()
+        {
+            World.Build();
+            World.Load();
+            World.UI.chartMenu.Open(World.RateChart);
+            World.UI.chartMenu.Choose("Add alarm...");
+            World.Frame();
+            Assert.True(World.Click("Cancel"));
+            Assert.Empty(AlarmManager.Alarms);
+            AlarmDefinition a = AddStockAlarm(1000);
+            Assert.Same(a, Assert.Single(AlarmManager.Alarms));
+            Assert.Equal(AlarmMetric.Stock, a.metric);
+            Assert.False(a.isDraft);
+        }
+
+        [Fact]
+        public void Checking_StockBelowThreshold_RaisesAfterHoldAndClears()
+        {
+            World.Build(boxIron: 500, stationIron: 300);
+            World.Load();
+            AlarmDefinition a = AddStockAlarm(1000);   // 500 + 300 + 100 on the other planet
+            World.Seconds(1);
+            Assert.Equal(900, a.lastValue);
+            Assert.Equal(AlarmState.Pending, a.state);
+            World.Seconds(4);
+            Assert.Equal(AlarmState.Alarming, a.state);
+            Assert.True(World.Shows("Snooze"));
+            GameMain.data.factories[0].factoryStorage.storagePool[1].grids[0].count = 5000;
+            World.Seconds(35);
+            Assert.Equal(AlarmState.Normal, a.state);
+        }
+
+        [Fact]
+        public void SaveAndLoad_AlarmsComeBackAndNewGameHasNone()
+        {
+            World.Build();
+            World.Load();
+            AddStockAlarm(1234);
+            var ms = new MemoryStream();
+            World.Plugin.Export(new BinaryWriter(ms));
+            World.Plugin.IntoOtherSave();
+            Assert.Empty(AlarmManager.Alarms);
+            ms.Position = 0;
+            World.Plugin.Import(new BinaryReader(ms));
+            Assert.Equal(1234, Assert.Single(AlarmManager.Alarms).threshold);
+        }
+
+        [Fact]
+        public void Escape_ClosesEditorBeforeTheGame()
+        {
+            World.Build();
+            World.Load();
+            World.UI.chartMenu.Open(World.StockChart);
+            World.UI.chartMenu.Choose("Add alarm...");
+            World.UI.OnEscape();
+            Assert.False(AlarmWindow.EditorOpen);
+            Assert.Empty(AlarmManager.Alarms);
+            Assert.False(World.UI.gameMenuOpen);
+            World.UI.OnEscape();
+            Assert.True(World.UI.gameMenuOpen);
+        }
+
+        [Fact]
+        public void AudioTab_SliderAndCheckboxFollowTheConfig()
+        {
+            World.Build();
+            World.Load();
+            World.UI.optionWindow.OpenAudioTab();
+            UIOptionControl slider = World.UI.optionWindow.audioControls.Find(c => c.label == "Dashboard alarm volume");
+            Assert.Equal(50, slider.value);
+            slider.Set(80);
+            Assert.Equal(0.8f, AlarmManager.AlarmVolume, 3);
+            Assert.Contains("AlarmVolumePercent = 80", File.ReadAllText(World.Plugin.Config.ConfigFilePath));
+        }
+    }
+}
