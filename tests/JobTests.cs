@@ -60,7 +60,7 @@ namespace DashboardAlarms.Tests
             World.Build(boxIron: 500, stationIron: 300);
             World.Load();
             AlarmDefinition a = AddStockAlarm(1000);   // 500 + 300 + 100 on the other planet
-            World.Seconds(1);
+            World.Seconds(2);
             Assert.Equal(900, a.lastValue);
             Assert.Equal(AlarmState.Pending, a.state);
             World.Seconds(4);
