@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx.Logging;
 using UnityEngine;
+using DashboardAlarms.Host;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

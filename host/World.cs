@@ -1,14 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
 
-namespace DashboardAlarms.Tests
+namespace DashboardAlarms.Host
 {
     // A small game world: star 1 with planets 101 and 102, each with a factory holding one storage
     // box and one station, a powered assembler, and dashboard charts for iron ingots (1101).
-    internal static class World
+    public static class World
     {
         public const int Iron = 1101;
         public static Plugin Plugin;
@@ -33,7 +34,10 @@ namespace DashboardAlarms.Tests
             GameMain.isRunning = true;
             GameMain.gameTick = 0;
             if (LDB.items.Select(Iron) == null) LDB.items.dataArray.Add(new ItemProto { ID = Iron, name = "Iron ingot" });
-            if (LDB.audios[Sounds.Default] == null) LDB.audios.dataArray.Add(new AudioProto { name = Sounds.Default });
+            for (int i = 0; i < Sounds.Options.GetLength(0); i++)
+                if (LDB.audios[Sounds.Options[i, 0]] == null) LDB.audios.dataArray.Add(new AudioProto { name = Sounds.Options[i, 0] });
+            Rates.Clear();
+            Rates[(0, Iron)] = (120, 90);
             if (UIRoot.instance == null)
             {
                 var go = new GameObject("UI Root", typeof(Canvas));
@@ -61,9 +65,9 @@ namespace DashboardAlarms.Tests
         }
 
         // Loads the plug-in as the loader does, with a fresh config file.
-        public static Plugin Load()
+        public static Plugin Load(bool freshConfig = true)
         {
-            BaseUnityPlugin.ConfigFolder = Path.Combine(Path.GetTempPath(), "dashboard-alarms-tests", Guid.NewGuid().ToString("N"));
+            if (freshConfig) BaseUnityPlugin.ConfigFolder = Path.Combine(Path.GetTempPath(), "dashboard-alarms-tests", Guid.NewGuid().ToString("N"));
             Chainloader.PluginInfos.Clear();
             Chainloader.PluginInfos["crecheng.DSPModSave"] = new PluginInfo();
             AlarmManager.Clear();
@@ -77,10 +81,48 @@ namespace DashboardAlarms.Tests
             for (int i = 0; i < count; i++)
             {
                 GameMain.gameTick++;
+                UpdateStats();
                 GameMain.data.statistics.production.extraInfoCalculator.GameTick(GameMain.data);
+                VFInput.Update(false, false);
+                UI.LayoutTopBar();
                 Chainloader.Message(Plugin, "Update");
                 GUIRecorder.RunFrame(() => Chainloader.Message(Plugin, "OnGUI"));
+                Input.EndFrame();
             }
+        }
+
+        // Per-minute production and consumption of an item in a factory, which the statistics
+        // keep as totals over each of their windows (1 minute to 100 hours).
+        public static readonly Dictionary<(int factory, int item), (double made, double used)> Rates = new Dictionary<(int, int), (double, double)>();
+        private static readonly double[] WindowMinutes = { 1, 10, 60, 600, 6000 };
+
+        private static void UpdateStats()
+        {
+            foreach (var kv in Rates)
+            {
+                ProductStat p = GameMain.data.statistics.production.factoryStatPool[kv.Key.factory].Product(kv.Key.item);
+                for (int l = 0; l < 5; l++)
+                {
+                    p.total[1 + l] = (long)(kv.Value.made * WindowMinutes[l]);
+                    p.total[8 + l] = (long)(kv.Value.used * WindowMinutes[l]);
+                }
+            }
+        }
+
+        public static PlanetData Planet(int id) => GameMain.data.galaxy.PlanetById(id);
+
+        // A player editing the .cfg: the file changes, and the loader reads it again.
+        public static void EditConfig(string section, string key, string value)
+        {
+            string path = Plugin.Config.ConfigFilePath, head = "";
+            var lines = new List<string>(File.ReadAllLines(path));
+            for (int i = 0; i < lines.Count; i++)
+            {
+                if (lines[i].StartsWith("[")) head = lines[i].Trim('[', ']');
+                else if (head == section && lines[i].StartsWith(key + " =")) lines[i] = key + " = " + value;
+            }
+            File.WriteAllLines(path, lines);
+            Plugin.Config.Reload();
         }
 
         public static void Seconds(float s) => Frame((int)(s * 60));
