@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using BepInEx.Logging;
 using UnityEngine;
 
 namespace DashboardAlarms.Host
@@ -23,13 +22,12 @@ namespace DashboardAlarms.Host
 
         public static int Main(string[] args)
         {
-            ManualLogSource.Logged += line => output.Add("log: " + line);
             AudioSource.Played += (clip, volume) => output.Add(string.Format(CultureInfo.InvariantCulture, "sound: {0} at volume {1:0.###}", clip.name, volume));
             BepInEx.BaseUnityPlugin.ConfigFolder = Path.Combine("BepInEx", "config");
             World.Build();
             World.Load(freshConfig: false);
             World.Frame();
-            Flush();
+            Flush(false);
             TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
             string line;
             while ((line = input.ReadLine()) != null)
@@ -40,7 +38,7 @@ namespace DashboardAlarms.Host
                 if (line == "quit") break;
                 try { Run(line.Split(new[] { ' ' }, 2)[0], line.Contains(" ") ? line.Substring(line.IndexOf(' ') + 1) : ""); }
                 catch (Exception e) { output.Add("error: " + e.Message); }
-                Flush();
+                Flush(line.StartsWith("audio") || line.StartsWith("set "));
             }
             return 0;
         }
@@ -92,7 +90,7 @@ namespace DashboardAlarms.Host
             }
         }
 
-        private static void Flush()
+        private static void Flush(bool audioTab)
         {
             foreach (GUIItem d in GUIRecorder.Drawn)
             {
@@ -100,7 +98,7 @@ namespace DashboardAlarms.Host
                 string state = d.enabled ? "" : " (disabled)";
                 Console.WriteLine(new string(' ', 2 * d.depth) + d.kind + ": " + d.text + state);
             }
-            if (World.UI.optionWindow.audioControls.Count > 0)
+            if (audioTab)
                 foreach (UIOptionControl c in World.UI.optionWindow.audioControls)
                     Console.WriteLine("settings > audio: " + c.label + " = " + c.value.ToString(CultureInfo.InvariantCulture));
             Console.WriteLine(string.Format("game: top bar at {0} px, mouse over UI {1}, typing {2}", World.UI.topBarY, VFInput.onGUI, VFInput.inputing));

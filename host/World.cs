@@ -40,7 +40,7 @@ namespace DashboardAlarms.Host
             Rates[(0, Iron)] = (120, 90);
             if (UIRoot.instance == null)
             {
-                var go = new GameObject("UI Root", typeof(Canvas));
+                var go = new GameObject("UI Root", typeof(RectTransform), typeof(Canvas));
                 UIRoot.instance = go.AddComponent<UIRoot>();
                 UIRoot.instance.uiGame = go.AddComponent<UIGame>();
             }
