@@ -114,5 +114,66 @@ namespace DashboardAlarms.Tests
             Assert.Equal(0.8f, AlarmManager.AlarmVolume, 3);
             Assert.Contains("AlarmVolumePercent = 80", File.ReadAllText(World.Plugin.Config.ConfigFilePath));
         }
+        [Fact]
+        public void Banner_DragMovesAndSavesPlace_DoubleClickPutsItBack()
+        {
+            World.Build();
+            World.Load();
+            AddStockAlarm(1000);
+            World.Seconds(6);
+            GUIItem title = GUIRecorder.Drawn.Find(d => d.text == "1 dashboard alarm");
+            float x = title.rect.x + 2, y = title.rect.y + 2;
+            GUIRecorder.QueueMouse(EventType.MouseDown, x, y);
+            World.Frame();
+            GUIRecorder.QueueMouse(EventType.MouseDrag, x + 300, y + 400);
+            World.Frame();
+            GUIRecorder.QueueMouse(EventType.MouseUp, x + 300, y + 400);
+            World.Frame();
+            Assert.False(float.IsNaN(AlarmWindow.BannerFx));
+            Assert.Contains("BannerPosition = 0.", File.ReadAllText(World.Plugin.Config.ConfigFilePath));
+            title = GUIRecorder.Drawn.Find(d => d.text == "1 dashboard alarm");
+            GUIRecorder.QueueMouse(EventType.MouseDown, title.rect.x + 2, title.rect.y + 2, 2);
+            World.Frame();
+            Assert.True(float.IsNaN(AlarmWindow.BannerFx));
+        }
+
+        [Fact]
+        public void Sounds_RaisedAlarmPlaysAndRepeats()
+        {
+            var played = new List<float>();
+            System.Action<AudioClip, float> onPlay = (clip, volume) => played.Add(volume);
+            AudioSource.Played += onPlay;
+            try
+            {
+                World.Build();
+                World.Load();
+                AddStockAlarm(1000).repeatSoundSeconds = 5;
+                World.Seconds(6);
+                Assert.Single(played);
+                Assert.Equal(0.5f, played[0], 3);
+                World.Seconds(6);
+                Assert.Equal(2, played.Count);
+            }
+            finally { AudioSource.Played -= onPlay; }
+        }
+
+        [Fact]
+        public void Edit_DoneKeeps_AndAGoneChartSaysSo()
+        {
+            World.Build();
+            World.Load();
+            AlarmDefinition a = AddStockAlarm(1000);
+            World.UI.chartMenu.Open(World.StockChart);
+            World.UI.chartMenu.Choose("Add alarm...");
+            World.Frame();
+            Assert.True(World.Click("Done"));
+            Assert.Same(a, Assert.Single(AlarmManager.Alarms));
+            World.UI.chartMenu.Open(World.StockChart);
+            World.UI.chartMenu.Choose("Add alarm...");
+            World.UI.chartMenu.Open(World.StockChart);
+            World.UI.chartMenu.Choose("Remove chart");
+            World.Frame();
+            Assert.True(World.Shows("This chart no longer exists."));
+        }
     }
 }
