@@ -25,6 +25,25 @@ namespace DashboardAlarms.Tests
             return a;
         }
 
+        // Two rate alarms on one chart, both raised, with a snooze of six seconds.
+        private static AlarmDefinition[] TwoRaisedAlarms()
+        {
+            World.Build();
+            World.Load();
+            var two = new AlarmDefinition[2];
+            for (int i = 0; i < 2; i++)
+            {
+                two[i] = AlarmManager.CreateFor(World.RateChart);
+                two[i].trigger = AlarmTrigger.Above;
+                two[i].threshold = 100;
+                two[i].holdSeconds = 0;
+                two[i].snoozeMinutes = 0.1f;
+            }
+            World.Seconds(5);
+            Assert.All(two, a => Assert.Equal(AlarmState.Alarming, a.state));
+            return two;
+        }
+
         [Fact]
         public void Load_BindsSettingsAndAppliesPatches()
         {
@@ -174,6 +193,46 @@ namespace DashboardAlarms.Tests
             World.UI.chartMenu.Choose("Remove chart");
             World.Frame();
             Assert.True(World.Shows("This chart no longer exists."));
+        }
+
+        [Fact]
+        public void List_HotkeyOpens_RowsSnoozeUnsnoozeAndDelete()
+        {
+            AlarmDefinition[] two = TwoRaisedAlarms();
+            Input.Press(KeyCode.LeftControl, KeyCode.LeftShift, KeyCode.A);
+            World.Frame();
+            Assert.True(AlarmWindow.ListOpen);
+            Assert.Equal(2, GUIRecorder.Drawn.FindAll(d => d.text != null && d.text.StartsWith("[Alarming] ")).Count);
+            Assert.True(World.Click("Snooze"));
+            Assert.Equal(AlarmState.Snoozed, two[0].state);
+            Assert.True(World.Shows("[Snoozed] "));
+            Assert.True(World.Click("Unsnooze"));
+            World.Seconds(3);
+            Assert.Equal(AlarmState.Alarming, two[0].state);
+            Assert.True(World.Click("Delete"));
+            Assert.Same(two[1], Assert.Single(AlarmManager.Alarms));
+            Assert.True(World.Click("Close"));
+            Assert.False(AlarmWindow.ListOpen);
+        }
+
+        [Fact]
+        public void Banner_SnoozeAll_ThenRemoveAsksKeepOrDelete()
+        {
+            AlarmDefinition[] two = TwoRaisedAlarms();
+            Assert.True(World.Click("Snooze all"));
+            Assert.All(two, a => Assert.Equal(AlarmState.Snoozed, a.state));
+            World.Frame();
+            Assert.False(World.Shows("dashboard alarm"));
+            World.Seconds(9);
+            Assert.True(World.Shows("2 dashboard alarms"));
+            Assert.True(World.Click("Remove..."));
+            World.Frame();
+            Assert.True(World.Click("Keep"));
+            Assert.Equal(2, AlarmManager.Alarms.Count);
+            Assert.True(World.Click("Remove..."));
+            World.Frame();
+            Assert.True(World.Click("Delete alarm"));
+            Assert.Same(two[1], Assert.Single(AlarmManager.Alarms));
         }
     }
 }
