@@ -789,6 +789,10 @@ namespace DashboardAlarms
             // Commas and underscores count as digit separators and are stripped. "1,000" reads as
             // 1000, and "1,5" reads as 15, not 1.5.
             s = s.Trim().Replace(",", "").Replace("_", "");
+            if (s.Length == 0)
+            {
+                return false;
+            }
             double scale = 1;
             // The suffix is case-insensitive. "2.5k" gives 2500, "1.5m" gives 1,500,000, and "3g"
             // or "3b" gives 3,000,000,000.

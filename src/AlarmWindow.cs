@@ -966,6 +966,7 @@ namespace DashboardAlarms
             // Commas and underscores are dropped as digit separators, so the only decimal mark is
             // a dot.
             s = s.Trim().Replace(",", "").Replace("_", "");
+            if (s.Length == 0) { return false; }
             double scale = 1.0;
             // One suffix letter, in either case, scales the number: "2.5k" gives 2500, "1.25m"
             // gives 1250000, "3b" gives 3e9. A lone "k" leaves an empty string, which fails to

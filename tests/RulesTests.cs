@@ -170,6 +170,7 @@ namespace DashboardAlarms.Tests
         [InlineData("abc", false, 0)]
         [InlineData("", false, 0)]
         [InlineData("k", false, 0)]
+        [InlineData(",", false, 0)]
         public void TryParse_ReadsSuffixesAndCommas(string text, bool ok, double value)
         {
             Assert.Equal(ok, AlarmWindow.TryParse(text, out double v));
