@@ -109,6 +109,9 @@ namespace DashboardAlarms
             lastStockRequestTick = -1;
             stockRequested = false;
             stockFresh = false;
+            if (hookedCalculator != null)
+                hookedCalculator.onEndCalculate = (Action<double>)Delegate.Remove(
+                    hookedCalculator.onEndCalculate, (Action<double>)OnCalculatorFinished);
             hookedCalculator = null;
         }
 

@@ -85,7 +85,7 @@ namespace DashboardAlarms
         private static bool verifyWaiting;
         /// <summary>
         /// The calculator that already has our callback, so it is added only once; a different
-        /// calculator instance is hooked again, and Clear forgets it.
+        /// calculator instance is hooked again, and Clear unhooks and forgets it.
         /// </summary>
         private static ProductionExtraInfoCalculator hookedCalculator;
 
@@ -164,6 +164,13 @@ namespace DashboardAlarms
             MaxCounter.Reset();
             lastMaxTick = -1;
             maxFresh = false;
+            verifyOurs.Clear();
+            verifyMaxOurs.Clear();
+            verifyWaiting = false;
+            if (hookedCalculator != null)
+            {
+                hookedCalculator.onEndCalculate = (Action<double>)Delegate.Remove(hookedCalculator.onEndCalculate, (Action<double>)OnCalculatorFinished);
+            }
             hookedCalculator = null;
         }
 
