@@ -177,11 +177,11 @@ namespace DashboardAlarms
                 // starting over.
                 if (!counting.TryGetValue(fi, out var acc)) counting[fi] = acc = new double[items.Count];
 
-                bool done_;
-                try { done_ = CountStage(data, f, acc); }
-                catch { done_ = true; }   // a factory mid-teardown must not wedge the count
+                bool stageDone;
+                try { stageDone = CountStage(data, f, acc); }
+                catch { stageDone = true; }   // a factory mid-teardown must not wedge the count
 
-                if (done_)
+                if (stageDone)
                 {
                     stage++; cursor = 1;
                     if (stage >= StageCount) NextFactory();
@@ -345,9 +345,9 @@ namespace DashboardAlarms
                     while (cursor < factory.fractionatorCursor)
                     {
                         if (OutOfTime()) return false;
-                        ref var en = ref frs[cursor];
-                        if (en.id == cursor && pcPool[en.pcId].networkId > 0 && Watched(en.productId))
-                            Add(acc, en.productId, 1800f * (en.incUsed ? accMul : 1f) * en.produceProb * stackOut);
+                        ref var fr = ref frs[cursor];
+                        if (fr.id == cursor && pcPool[fr.pcId].networkId > 0 && Watched(fr.productId))
+                            Add(acc, fr.productId, 1800f * (fr.incUsed ? accMul : 1f) * fr.produceProb * stackOut);
                         cursor++;
                     }
                     return true;

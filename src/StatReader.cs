@@ -86,8 +86,8 @@ namespace DashboardAlarms
                 return false;
             }
             int level = RateLevel(plan);
-            int index = ProductionLastMinute + level;
-            int index2 = ConsumptionLastMinute + level;
+            int productionSlot = ProductionLastMinute + level;
+            int consumptionSlot = ConsumptionLastMinute + level;
             FactoryProductionStat[] pool = stats.factoryStatPool;
             CollectFactories(data, plan.astroFilter, factoryScratch);
             foreach (int factory in factoryScratch)
@@ -106,8 +106,8 @@ namespace DashboardAlarms
                     continue;
                 }
                 ProductStat product = stat.productPool[productIndex];
-                production += product.total[index];
-                consumption += product.total[index2];
+                production += product.total[productionSlot];
+                consumption += product.total[consumptionSlot];
             }
             // Totals cover the whole window, e.g. 500 produced at level 1 (10 minutes) gives 50
             // per minute. With no matching factory both rates are 0 and the method still returns

@@ -229,7 +229,7 @@ namespace DashboardAlarms
                 {   // labs, both modes. A matrix lab counts its recipe's served inputs and produced
                     // leftovers, as an assembler does; a research lab counts whole matrix units, 3600 each.
                     LabComponent[] pool = fs.labPool;
-                    int[] MatrixPoints = LabComponent.matrixPoints;
+                    int[] matrixPoints = LabComponent.matrixPoints;
                     while (cursor < fs.labCursor)
                     {
                         if (OutOfTime()) return false;
@@ -252,7 +252,7 @@ namespace DashboardAlarms
                             {
                                 // Integer division drops partial units: 7,500 served counts as 2,
                                 // and anything under 3,600 counts as nothing.
-                                for (int m = 0; m < MatrixPoints.Length; m++)
+                                for (int m = 0; m < matrixPoints.Length; m++)
                                     if (lab.matrixServed[m] >= 3600) Add(acc, LabComponent.matrixIds[m], lab.matrixServed[m] / 3600);
                             }
                         }
