@@ -110,8 +110,7 @@ namespace DashboardAlarms
             stockRequested = false;
             stockFresh = false;
             if (hookedCalculator != null)
-                hookedCalculator.onEndCalculate = (Action<double>)Delegate.Remove(
-                    hookedCalculator.onEndCalculate, (Action<double>)OnCalculatorFinished);
+                hookedCalculator.onEndCalculate -= OnCalculatorFinished;
             hookedCalculator = null;
         }
 
@@ -700,8 +699,7 @@ namespace DashboardAlarms
                 return;
 
             // Combined rather than assigned, so the game's own handlers still run.
-            calc.onEndCalculate = (Action<double>)Delegate.Combine(
-                calc.onEndCalculate, (Action<double>)OnCalculatorFinished);
+            calc.onEndCalculate += OnCalculatorFinished;
             hookedCalculator = calc;
         }
 

@@ -169,7 +169,7 @@ namespace DashboardAlarms
             verifyWaiting = false;
             if (hookedCalculator != null)
             {
-                hookedCalculator.onEndCalculate = (Action<double>)Delegate.Remove(hookedCalculator.onEndCalculate, (Action<double>)OnCalculatorFinished);
+                hookedCalculator.onEndCalculate -= OnCalculatorFinished;
             }
             hookedCalculator = null;
         }
@@ -245,7 +245,7 @@ namespace DashboardAlarms
             // Throttle: with SampleSeconds 2 (120 ticks) and the last sample at tick 1000, samples
             // are skipped until tick 1120; if the tick went backwards, e.g. after loading, it
             // samples at once.
-            if (lastSampleTick >= 0 && now - lastSampleTick < (long)(SampleSeconds * 60f) && now >= lastSampleTick)
+            if (lastSampleTick >= 0 && now - lastSampleTick < (long)(SampleSeconds * TicksPerSecond) && now >= lastSampleTick)
             {
                 return;
             }
@@ -711,9 +711,8 @@ namespace DashboardAlarms
             {
                 return;
             }
-            // Delegate.Combine appends our handler, so handlers already on the calculator still
-            // run.
-            c.onEndCalculate = (Action<double>)Delegate.Combine(c.onEndCalculate, (Action<double>)OnCalculatorFinished);
+            // += appends our handler, so handlers already on the calculator still run.
+            c.onEndCalculate += OnCalculatorFinished;
             hookedCalculator = c;
         }
 

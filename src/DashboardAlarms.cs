@@ -18,7 +18,6 @@ using BepInEx.Logging;
 using crecheng.DSPModSave;
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace DashboardAlarms
 {

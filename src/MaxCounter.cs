@@ -46,7 +46,7 @@ namespace DashboardAlarms
         /// Holds 0 for an unwatched item. Begin returns early while running, so slotOf stays fixed
         /// during a pass and matches the length of each acc array.
         /// </summary>
-        private static readonly int[] slotOf = new int[12000];   // ItemId -> index+1 in `items`
+        private static readonly int[] slotOf = new int[MaxItemId];   // ItemId -> index+1 in `items`
         private static readonly List<int> items = new List<int>();
         private static readonly List<int> factories = new List<int>();
         private static bool running;
@@ -64,7 +64,7 @@ namespace DashboardAlarms
         /// The slot table matching done; reads use it instead of slotOf because the next Begin
         /// rewrites slotOf before its pass is published.
         /// </summary>
-        private static int[] doneSlotOf = new int[12000];
+        private static int[] doneSlotOf = new int[MaxItemId];
 
         /// <summary>
         /// With stage and cursor, this marks where the next Step resumes.
