@@ -129,8 +129,7 @@ namespace DashboardAlarms
                 // Input.mousePosition has its origin at the bottom left and GUI space at the top
                 // left, so y is flipped before the rect tests.
                 Vector2 m = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
-                float s = Scale;
-                m /= s; // the window rects are in the scaled space the GUI is drawn in
+                m /= Scale; // the window rects are in the scaled space the GUI is drawn in
                 if (editing != null && editorRect.Contains(m)) { return true; }
                 if (listOpen && listRect.Contains(m)) { return true; }
                 // The banner counts only while an alarm is raised, the same condition under which
@@ -604,8 +603,7 @@ namespace DashboardAlarms
         // takes the larger of the two.
         private static float WrappedHeight(GUIStyle style, string text, float width)
         {
-            GUIStyle single;
-            if (!singleLine.TryGetValue(style, out single))
+            if (!singleLine.TryGetValue(style, out GUIStyle single))
             {
                 single = new GUIStyle(style) { wordWrap = false };
                 singleLine[style] = single;
@@ -953,8 +951,7 @@ namespace DashboardAlarms
             if (field != text)
             {
                 text = field;
-                double parsed;
-                if (TryParse(field, out parsed)) { apply(parsed); }
+                if (TryParse(field, out double parsed)) { apply(parsed); }
             }
         }
 
@@ -975,9 +972,8 @@ namespace DashboardAlarms
             if (last == 'k') { scale = 1e3; s = s.Substring(0, s.Length - 1); }
             else if (last == 'm') { scale = 1e6; s = s.Substring(0, s.Length - 1); }
             else if (last == 'g' || last == 'b') { scale = 1e9; s = s.Substring(0, s.Length - 1); }
-            double parsed;
             // NumberStyles.Float also takes signs and exponents, so "1e3" gives 1000.
-            if (!double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed)) { return false; }
+            if (!double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed)) { return false; }
             value = parsed * scale;
             return true;
         }

@@ -145,10 +145,9 @@ namespace DashboardAlarms
                 // accumulator, so TryRead later returns false for any read that lists it.
                 PlanetFactory f = fi < data.factoryCount ? data.factories[fi] : null;
                 if (f == null) { NextFactory(); continue; }
-                long[] acc;
                 // The array is created at the first stage of a factory and reused by its later
                 // stages and ticks.
-                if (!counting.TryGetValue(fi, out acc)) counting[fi] = acc = new long[items.Count];
+                if (!counting.TryGetValue(fi, out long[] acc)) counting[fi] = acc = new long[items.Count];
                 bool finished;
                 // A throw ends only the current stage. Counts added before it stay in acc, and the
                 // pass goes on with the next stage.
@@ -616,10 +615,9 @@ namespace DashboardAlarms
             long total = 0;
             foreach (var f in factoryIndices)
             {
-                long[] c;
                 // A single listed factory without a published array makes the whole read false,
                 // even when the others have counts.
-                if (!done.TryGetValue(f, out c)) return false;
+                if (!done.TryGetValue(f, out long[] c)) return false;
                 total += c[slot - 1];
             }
             // Example: for an item in slot 2, with factories 0 and 3 holding 40 and 15 in position
